@@ -36,7 +36,7 @@ public class CarEngine : MonoBehaviour
 	
 	void  SetupEngineDrag ()
 	{
-		float maxTorque = m_EngineTorque.Evaluate(maxRpm);
+		float maxTorque = m_EngineTorque.Evaluate(maxRpm * Rpm2Rad);
 		// Example: torque 200, maxRpm 6000 and dragMultipler 10 give 200/(6000*6010), about
 		// 5.5e-6.
 		m_dragCoef = maxTorque / (maxRpm * (dragMultipler + maxRpm));

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -96,5 +98,34 @@ public class GUIDataToolTests
 		tool.AddValue(4, 5, -2.05f);
 		Assert.Equal(100, Row(tool, 70, Color.red));
 		Assert.Equal(0, Row(tool, 29, Color.red));
+	}
+
+	[Fact]
+	public void TheGridTurnsToDotsAndSamplesGetMarksWhenAsked()
+	{
+		GUIDataTool tool = Flat(3, 2.05f, Color.red);
+		Color grid = Color.green * 0.25f;
+		Assert.Equal(100, Row(tool, 10, grid));
+		Assert.Equal(100, Row(tool, 50, Color.gray));
+		Assert.Equal(0, Row(tool, 71, Color.red));
+		tool.showDotGrid = true;
+		tool.showDotValues = true;
+		Assert.Equal(30, Row(tool, 10, grid));
+		Assert.Equal(6, Row(tool, 71, Color.red));
+	}
+
+	[Fact]
+	public void OnGUIWritesTheCaptionAndTheNamesOfTheVisibleGraphs()
+	{
+		GUIDataTool tool = Flat(3, 2.05f, Color.red);
+		tool.SetGraphInfo(4, "second", Color.blue);
+		tool.caption = "PRG 9";
+		tool.ToggleGraphVisibleByOrdinal(0);
+		TextWriter output = Console.Out;
+		StringWriter text = new StringWriter();
+		Console.SetOut(text);
+		tool.OnGUI();
+		Console.SetOut(output);
+		Assert.Equal("PRG 9\nsecond\n", text.ToString().Replace("\r", ""));
 	}
 }
