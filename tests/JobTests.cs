@@ -122,10 +122,10 @@ public class JobTests
 		Assert.Null(example.Get<NinjaController>());
 		Assert.Null(example.Get<GUIDataTool>());
 		Scene.Run(example, "50 Vertical=1 Horizontal=0.5");
-		Assert.Equal(17.5f, example.Find("WheelFR").GetComponent(typeof(WheelCollider)) is WheelCollider w ? w.steerAngle : 0, 3);
+		Assert.Equal(17.5f, ((WheelCollider)example.Find("WheelFR").GetComponent(typeof(WheelCollider))).steerAngle, 3);
 		Assert.True(example.Get<Rigidbody>().velocity.z > 2);
 		Assert.True(example.car.transform.position.x > 0);
-		Assert.Equal(0, example.Find("WheelRRMesh").transform.localPosition.y + 0.12f, 3);
+		Assert.Equal(-0.12f, example.Find("WheelRRMesh").transform.localPosition.y, 3);
 	}
 
 	[Fact]
