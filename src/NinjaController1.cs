@@ -418,7 +418,7 @@ public class NinjaController1 : MonoBehaviour
         // Friction ellipse: forwardLimit is the forward slip still allowed at the current lateral
         // slip, for an ellipse whose semi-axes are each curve's M at this load. It stays 0 unless
         // the branch runs.
-        if (Mathf.Abs(forwardSlip) < maxSidewaysSlip)
+        if (Mathf.Abs(Wheel.tireSlip.x) < maxSidewaysSlip)
             forwardLimit = maxForwardSlip / maxSidewaysSlip * Mathf.Sqrt(maxSidewaysSlip * maxSidewaysSlip - Wheel.tireSlip.x * Wheel.tireSlip.x);
         // Inside the limit the slip is kept. Past it, the slip is clamped to the limit but never
         // below the real deltaV in the same direction, so a wheel that is really sliding reports
@@ -556,9 +556,9 @@ public class NinjaController1 : MonoBehaviour
         // FixedUpdate's second loop and so uses this value. If a grounded wheel would overshoot
         // rolling speed, the excess goes into the road force and the net torque becomes exactly
         // torqueI.
-        if (Wheel.Internals.isAdherent && Mathf.Sign(Wheel.Internals.resultTorque) == Mathf.Sign(Wheel.Internals.torqueI) && Mathf.Abs(Wheel.Internals.resultTorque) > Mathf.Abs(Wheel.Internals.torqueI))
+        if (Wheel.grounded && Wheel.Internals.isAdherent && Mathf.Sign(Wheel.Internals.resultTorque) == Mathf.Sign(Wheel.Internals.torqueI) && Mathf.Abs(Wheel.Internals.resultTorque) > Mathf.Abs(Wheel.Internals.torqueI))
         {
-            Wheel.tireForce.y = (Wheel.axleTorque + Wheel.Internals.torqueI) / Wheel.radius;
+            Wheel.tireForce.y = (Wheel.axleTorque - Wheel.Internals.torqueI) / Wheel.radius;
             Wheel.Internals.resultTorque = Wheel.Internals.torqueI;
         }
         float angularAcceleration = Wheel.Internals.resultTorque / Wheel.inertia;

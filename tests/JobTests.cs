@@ -126,6 +126,21 @@ public class JobTests
 		Assert.True(example.Get<Rigidbody>().velocity.z > 2);
 		Assert.True(example.car.transform.position.x > 0);
 		Assert.Equal(-0.12f, example.Find("WheelRRMesh").transform.localPosition.y, 3);
+
+		NinjaController1 controller = example.Get<NinjaController1>();
+		for (int frame = 0; frame < 25; frame++)
+		{
+			Scene.Run(example, "1 Vertical=-1");
+			// The road force that is applied is the one whose torque turned the wheel.
+			for (int i = 0; i < 4; i++)
+			{
+				WheelData1 wheel = controller.GetWheelData(i);
+				Assert.Equal(wheel.axleTorque - wheel.tireForce.y * wheel.radius, wheel.Internals.resultTorque, 0.01f);
+			}
+		}
+		// Reversing from the stop, the rear tires hold half the weight at mu 0.9: 4.41 m/s at most after 1 s.
+		Scene.Run(example, "1", "50 Vertical=-1 LeftControl");
+		Assert.InRange(example.Get<Rigidbody>().velocity.z, -4.42f, -3);
 	}
 
 	[Fact]
