@@ -28,6 +28,7 @@ public class CarDamage : MonoBehaviour
 	public MeshCollider[] DeformColliders;
 	private VertexData[] m_meshData;
 	private VertexData[] m_colliderData;
+	private Mesh[] m_colliderMeshes;
 	private Vector3[] m_permaNodes;
 	private Vector3[] m_permaNodeAngles;
 	private bool[] m_nodeModified;
@@ -47,11 +48,13 @@ public class CarDamage : MonoBehaviour
 		}
 		
 		m_colliderData = new VertexData[DeformColliders.Length];
+		m_colliderMeshes = new Mesh[DeformColliders.Length];
 		
 		for(int i=0;i<DeformColliders.Length;i++)
 		{
 			m_colliderData[i] = new VertexData();
 			m_colliderData[i].permaVerts = DeformColliders[i].sharedMesh.vertices;
+			m_colliderMeshes[i] = DeformColliders[i].sharedMesh;
 		}
 		
 		m_permaNodes = new Vector3[DeformNodes.Length];
@@ -146,10 +149,10 @@ public class CarDamage : MonoBehaviour
 			
 			// calculate a max vector (in Euler angles)
 			Vector3 maxAngles = new Vector3(maxNodeRotation, maxNodeRotation, maxNodeRotation);
-			// The rotation limit is ±maxNodeRotation around the angles before this hit, not around
-			// the rest angles.
-			Vector3 positiveAngles = restoreVector + maxAngles;
-			Vector3 negativeAngles = restoreVector - maxAngles;
+			// The rotation limit is ±maxNodeRotation around the rest angles, so repeated hits
+			// never turn the node further.
+			Vector3 positiveAngles = originalLocalRot + maxAngles;
+			Vector3 negativeAngles = originalLocalRot - maxAngles;
 			
 			// rotate the node randomly
 			restoreVector += factor * UnityEngine.Random.onUnitSphere * maxNodeRotationStep;
@@ -262,7 +265,9 @@ public class CarDamage : MonoBehaviour
 				newMesh.RecalculateNormals();
 				newMesh.RecalculateBounds();
 			
-				// swap out
+				// swap out, destroying the mesh made here before; the collider's first mesh isn't ours
+				if(DeformColliders[i].sharedMesh != m_colliderMeshes[i])
+					Destroy(DeformColliders[i].sharedMesh);
 				DeformColliders[i].sharedMesh = newMesh;
 			}
 			
@@ -307,7 +312,9 @@ public class CarDamage : MonoBehaviour
 				// deform
 				DeformMesh (newMesh, m_colliderData[i].permaVerts, DeformColliders[i].transform, collision.contacts, contactForce);
 			
-				// swap out
+				// swap out, destroying the mesh made here before; the collider's first mesh isn't ours
+				if(DeformColliders[i].sharedMesh != m_colliderMeshes[i])
+					Destroy(DeformColliders[i].sharedMesh);
 				DeformColliders[i].sharedMesh = newMesh;
 			}
 			
@@ -369,15 +376,15 @@ public class CarDamage : MonoBehaviour
 		
 		// The fraction of the remaining gap closed this frame, e.g. 0.016 s * 2 = 0.032.
 		float multiplier = Time.deltaTime * bounceBackSpeed;
-		// Assumed asleep until a part reports it is still moving. The && short-circuits, so after
-		// the first part that returns false, later meshes and nodes skip their step this frame.
+		// Assumed asleep until a part reports it is still moving. Each part steps first, so all
+		// of them bounce back together.
 		m_sleep = true;
 		
 		for(int i=0;i<DeformMeshes.Length;i++)
-			m_sleep = m_sleep && BounceMesh(DeformMeshes[i].mesh, m_meshData[i].permaVerts, multiplier);
+			m_sleep = BounceMesh(DeformMeshes[i].mesh, m_meshData[i].permaVerts, multiplier) && m_sleep;
 			
 		for(int i=0;i<DeformNodes.Length;i++)
-			m_sleep = m_sleep && BounceNode(DeformNodes[i], m_permaNodes[i], m_permaNodeAngles[i], multiplier);
+			m_sleep = BounceNode(DeformNodes[i], m_permaNodes[i], m_permaNodeAngles[i], multiplier) && m_sleep;
 		
 		// Once settled, nodes snap exactly to rest and colliders are rebuilt from rest vertices.
 		// Render meshes stay at their near-rest positions.

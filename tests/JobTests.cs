@@ -234,13 +234,18 @@ public class JobTests
 		Vector3[] rest = example.bodyMesh.vertices;
 		Vector3 node = damage.DeformNodes[0].localPosition;
 		Assert.Matches(@"deepest dent 0\.(0[5-9]|1)", Scene.Run(example, "1 !Collide:0,0.6,2.2:0,0,-9"));
+		Mesh dented = damage.DeformColliders[0].sharedMesh;
 		Assert.NotEqual(rest[7], damage.DeformColliders[0].sharedMesh.vertices[7]);
 		Assert.NotEqual(node, damage.DeformNodes[0].localPosition);
 		Assert.Equal(rest[0], example.bodyMesh.vertices[0]);
 
 		Assert.Contains("deepest dent 0.5", Scene.Run(example, "1 !Collide:0,0.6,2.2:0,0,-900"));
+		// Each collider mesh made for a hit is destroyed when the next hit or the bounce-back replaces it.
+		Assert.False(dented);
+		dented = damage.DeformColliders[0].sharedMesh;
 		Assert.Contains("deepest dent 0.5", Scene.Run(example, "50"));
 		Assert.Contains("deepest dent 0.00", Scene.Run(example, "1 !DoBounce", "500"));
+		Assert.False(dented);
 		Assert.Equal(node, damage.DeformNodes[0].localPosition);
 		Assert.Equal(rest[7], damage.DeformColliders[0].sharedMesh.vertices[7]);
 	}
