@@ -227,7 +227,7 @@ public class CurveTest : MonoBehaviour
 		}
 		// Steps back to the last x where the curve was still at or above y = x.
 		x -= m;
-		Graph.Dot(x, EvaluateCurve(y), Color.yellow);
+		Graph.Dot(x, EvaluateCurve(x), Color.yellow);
 		
 		// second segment
 		while (x < Peak.x)
