@@ -345,7 +345,7 @@ public class SmoothCurve {
 			float HighX = LastCrossedIndex*m_stepSize;
 			float A = m_Values[LastCrossedIndex-1];
 			float B = m_Values[LastCrossedIndex];
-			float AF = LowX+(FValue-A)*(HighX-LowX)/m_stepSize;
+			float AF = LowX+(FValue-A)*(HighX-LowX)/(B-A);
 			m_invValues[i] = AF;
 		}
 	}
