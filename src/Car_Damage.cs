@@ -150,7 +150,7 @@ public class CarDamage : MonoBehaviour
 			// calculate a max vector (in Euler angles)
 			Vector3 maxAngles = new Vector3(maxNodeRotation, maxNodeRotation, maxNodeRotation);
 			// The rotation limit is ±maxNodeRotation around the rest angles, so repeated hits
-			// never turn the node further.
+			// never add up past it.
 			Vector3 positiveAngles = originalLocalRot + maxAngles;
 			Vector3 negativeAngles = originalLocalRot - maxAngles;
 			
