@@ -1,7 +1,5 @@
 using UnityEngine;
-using UnityScript.Lang;
 using System;
-using System.Runtime.CompilerServices;
 
 [Serializable]
 public class NinjaController1 : MonoBehaviour

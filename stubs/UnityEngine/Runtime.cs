@@ -135,12 +135,3 @@ namespace UnityEngine
 		public static void LoadLevel(int index) { requestedLevel = index; }
 	}
 }
-
-// NinjaController1.cs names this namespace and uses nothing in it. A namespace with no type in it
-// does not reach another assembly, so it holds one that nothing uses.
-namespace UnityScript.Lang
-{
-	internal static class UnityBuiltins
-	{
-	}
-}
