@@ -93,57 +93,46 @@ public class NinjaController1 : MonoBehaviour
 
     public virtual void FixedUpdate()
     {
-        int index = 0;
-        WheelData1[] wheels = m_Wheels;
-        int count;
-        for (count = wheels.Length; index < count; ++index)
+        foreach (WheelData1 Wheel in m_Wheels)
         {
-            SetupWheelCollider(wheels[index]);
-            CalculateSuspension(wheels[index]);
-            if (wheels[index].grounded)
+            SetupWheelCollider(Wheel);
+            CalculateSuspension(Wheel);
+            if (Wheel.grounded)
             {
-                CalculateLocalFrame(wheels[index]);
-                CalculateAxleTorque(wheels[index]);
-                CalculateTireSlip_4(wheels[index]);
-                CalculateTireForce(wheels[index]);
+                CalculateLocalFrame(Wheel);
+                CalculateAxleTorque(Wheel);
+                CalculateTireSlip_4(Wheel);
+                CalculateTireForce(Wheel);
             }
             else
             {
-                SetNullLocalFrame(wheels[index]);
-                SetNullTireSlip(wheels[index]);
-                SetNullTireForce(wheels[index]);
+                SetNullLocalFrame(Wheel);
+                SetNullTireSlip(Wheel);
+                SetNullTireForce(Wheel);
                 // Axle torque is still computed in the air, so drive and brakes keep spinning the
                 // wheel. With tireForce zeroed, only axle torque drives the spin.
-                CalculateAxleTorque(wheels[index]);
+                CalculateAxleTorque(Wheel);
             }
-            CalculateWheelSpin(wheels[index]);
+            CalculateWheelSpin(Wheel);
         }
         // Forces are applied only after every wheel is updated. Wheels that are not grounded push
         // nothing.
-        int forceIndex = 0;
-        WheelData1[] forceWheels = m_Wheels;
-        int forceCount;
-        for (forceCount = forceWheels.Length; forceIndex < forceCount; ++forceIndex)
+        foreach (WheelData1 Wheel in m_Wheels)
         {
-            if (forceWheels[forceIndex].grounded)
-                ApplyTireForce(forceWheels[forceIndex], m_Wheels.Length);
+            if (Wheel.grounded)
+                ApplyTireForce(Wheel, m_Wheels.Length);
         }
         FixedUpdateDebug();
     }
 
     public virtual void Update()
     {
-        int index = 0;
-        WheelData1[] wheels = m_Wheels;
-        for (int count = wheels.Length; index < count; ++index)
-            UpdateVisualElements(wheels[index]);
+        foreach (WheelData1 Wheel in m_Wheels)
+            UpdateVisualElements(Wheel);
         DrawDebugLines();
-        bool ctrlPressed = Input.GetKey(KeyCode.LeftControl);
-        if (!ctrlPressed)
-            ctrlPressed = Input.GetKey(KeyCode.RightControl);
         // Control acts as a reverse modifier. Down then drives backwards with no brake, and Jump
         // toggles the handbrake lock.
-        bool reverse = ctrlPressed;
+        bool reverse = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         m_steerAngle = Input.GetAxis("Horizontal") * maxSteerAngle;
         m_steerAngle += externalSteer;
         if (!reverse)
@@ -238,7 +227,7 @@ public class NinjaController1 : MonoBehaviour
 
     public virtual void UpdateVisualElements(WheelData1 Wheel)
     {
-        RaycastHit hitInfo = new RaycastHit();
+        RaycastHit hitInfo;
         WheelCollider wheelCol = Wheel.WheelCol;
         Transform wheelMesh = Wheel.Visuals.WheelMesh;
         if (!wheelMesh)
@@ -583,11 +572,11 @@ public class NinjaController1 : MonoBehaviour
 
     public virtual void ApplyTireForce(WheelData1 Wheel, int wheelCount)
     {
-        Vector3 forward = Wheel.Hit.forwardDir * Wheel.tireForce.y + Wheel.Hit.sidewaysDir * Wheel.tireForce.x;
-        rigidbody.AddForceAtPosition(forward, Wheel.Hit.point);
+        Vector3 tireForce = Wheel.Hit.forwardDir * Wheel.tireForce.y + Wheel.Hit.sidewaysDir * Wheel.tireForce.x;
+        rigidbody.AddForceAtPosition(tireForce, Wheel.Hit.point);
         // The equal and opposite force goes only to a ground body that physics moves.
         if (Wheel.Hit.collider.attachedRigidbody && !Wheel.Hit.collider.attachedRigidbody.isKinematic)
-            Wheel.Hit.collider.attachedRigidbody.AddForceAtPosition(-forward, Wheel.Hit.point);
+            Wheel.Hit.collider.attachedRigidbody.AddForceAtPosition(-tireForce, Wheel.Hit.point);
     }
 
     public virtual float GetStiffnessLimitK(float K, float mu)
@@ -662,15 +651,9 @@ public class NinjaController1 : MonoBehaviour
         float gravity = -Physics.gravity.y;
         Vector3 localAcceleration = transform.InverseTransformDirection(m_acceleration);
         // Absolute values, so direction is not shown.
-        text = text + string.Format("Accel long: {0,4:0.00}g\nAccel lat:  {1,4:0.00}g\n\n", Mathf.Abs(localAcceleration.z) / gravity, Mathf.Abs(localAcceleration.x) / gravity);
-        int index = 0;
-        WheelData1[] wheels = m_Wheels;
-        int count;
-        for (count = wheels.Length; index < count; ++index)
-        {
-            string debugInfoStr = GetDebugInfoStr(wheels[index]);
-            text = text + (debugInfoStr + "\n");
-        }
+        text += string.Format("Accel long: {0,4:0.00}g\nAccel lat:  {1,4:0.00}g\n\n", Mathf.Abs(localAcceleration.z) / gravity, Mathf.Abs(localAcceleration.x) / gravity);
+        foreach (WheelData1 Wheel in m_Wheels)
+            text += GetDebugInfoStr(Wheel) + "\n";
         int boxHeight = 150;
         int boxTop = Screen.height - boxHeight - 8;
         GUI.Box(new Rect(8f, boxTop, 600f, boxHeight), "Telemetry");
@@ -691,28 +674,24 @@ public class NinjaController1 : MonoBehaviour
     {
         DrawCrossMark(rigidbody.worldCenterOfMass, transform, Color.white);
         float massPerWheel = rigidbody.mass / m_Wheels.Length;
-        int index = 0;
-        WheelData1[] wheels = m_Wheels;
-        for (int count = wheels.Length; index < count; ++index)
-            DrawDebugInfo(wheels[index], massPerWheel);
+        foreach (WheelData1 Wheel in m_Wheels)
+            DrawDebugInfo(Wheel, massPerWheel);
     }
 
     public virtual void DrawCollision(Collision collision)
     {
-        int index = 0;
-        ContactPoint[] contacts = collision.contacts;
-        for (int length = contacts.Length; index < length; ++index)
+        foreach (ContactPoint contact in collision.contacts)
         {
             // Contacts with a wheel collider on either side are skipped.
-            if (!(contacts[index].thisCollider is WheelCollider) && !(contacts[index].otherCollider is WheelCollider))
-                Debug.DrawRay(contacts[index].point, contacts[index].normal * debugLineUnit, Color.yellow * 0.75f);
+            if (!(contact.thisCollider is WheelCollider) && !(contact.otherCollider is WheelCollider))
+                Debug.DrawRay(contact.point, contact.normal * debugLineUnit, Color.yellow * 0.75f);
         }
     }
 
     public virtual void DrawDebugInfo(WheelData1 Wheel, float massPerWheel)
     {
         Vector3 contactPoint = Wheel.Hit.point;
-        RaycastHit raycastHit = new RaycastHit();
+        RaycastHit raycastHit;
         // The drawing origin comes from a fresh raycast when it hits, and from the stored contact
         // otherwise.
         if (Physics.Raycast(Wheel.WheelCol.transform.position, -Wheel.WheelCol.transform.up, out raycastHit, (Wheel.WheelCol.suspensionDistance + Wheel.WheelCol.radius) * Wheel.WheelCol.transform.lossyScale.y))
@@ -726,10 +705,10 @@ public class NinjaController1 : MonoBehaviour
         }
         if (debugVelocity)
         {
-            Debug.DrawRay(contactPoint, NinjaController1.Lin2Log(Wheel.Hit.forwardDir * Wheel.Internals.tireSlip.y + Wheel.Hit.sidewaysDir * Wheel.Internals.tireSlip.x) * debugLineUnit, NinjaController1.ColorA(Color.magenta, 0.7f));
+            Debug.DrawRay(contactPoint, Lin2Log(Wheel.Hit.forwardDir * Wheel.Internals.tireSlip.y + Wheel.Hit.sidewaysDir * Wheel.Internals.tireSlip.x) * debugLineUnit, ColorA(Color.magenta, 0.7f));
         }
         if (debugSlip)
-            Debug.DrawRay(contactPoint, NinjaController1.Lin2Log(Wheel.Hit.forwardDir * Wheel.tireSlip.y + Wheel.Hit.sidewaysDir * Wheel.tireSlip.x) * debugLineUnit, NinjaController1.ColorA(Color.cyan, 0.7f));
+            Debug.DrawRay(contactPoint, Lin2Log(Wheel.Hit.forwardDir * Wheel.tireSlip.y + Wheel.Hit.sidewaysDir * Wheel.tireSlip.x) * debugLineUnit, ColorA(Color.cyan, 0.7f));
         if (debugDownForce)
         {
             // 1 means the wheel carries exactly its even share of the weight. Example: 1200 kg on
@@ -747,10 +726,10 @@ public class NinjaController1 : MonoBehaviour
             }
         }
         if (debugSurfaceForce)
-            Debug.DrawRay(contactPoint, NinjaController1.Lin2Log(Wheel.surfaceForce) * debugLineUnit * debugForceLineUnit, Color.Lerp(Color.green, Color.black, 0.6f));
+            Debug.DrawRay(contactPoint, Lin2Log(Wheel.surfaceForce) * debugLineUnit * debugForceLineUnit, Color.Lerp(Color.green, Color.black, 0.6f));
         if (!debugTireForce)
             return;
-        Debug.DrawRay(contactPoint, NinjaController1.Lin2Log(Wheel.Hit.forwardDir * Wheel.tireForce.y + Wheel.Hit.sidewaysDir * Wheel.tireForce.x) * debugLineUnit * debugForceLineUnit, Wheel.slipRatioN <= 1.0f ? Color.green * 0.7f : Color.green);
+        Debug.DrawRay(contactPoint, Lin2Log(Wheel.Hit.forwardDir * Wheel.tireForce.y + Wheel.Hit.sidewaysDir * Wheel.tireForce.x) * debugLineUnit * debugForceLineUnit, Wheel.slipRatioN <= 1.0f ? Color.green * 0.7f : Color.green);
     }
 
     public static void DrawCrossMark(Vector3 pos, Transform T, Color col)
@@ -777,7 +756,7 @@ public class NinjaController1 : MonoBehaviour
     public static Vector3 Lin2Log(Vector3 value)
     {
         // A zero vector normalises to zero and stays zero.
-        return value.normalized * NinjaController1.Lin2Log(value.magnitude);
+        return value.normalized * Lin2Log(value.magnitude);
     }
 
     public virtual void OnCollisionEnter(Collision collision)
@@ -788,9 +767,5 @@ public class NinjaController1 : MonoBehaviour
     public virtual void OnCollisionStay(Collision collision)
     {
         DrawCollision(collision);
-    }
-
-    public virtual void Main()
-    {
     }
 }
