@@ -256,7 +256,7 @@ public class NinjaController : MonoBehaviour
             // Radius in world units, used for slip and spin.
             m_Wheels[i].radius = radius * m_Wheels[i].WheelCol.transform.lossyScale.y;
             // moment of inertia of cylinder: (m * r^2) / 2
-            m_Wheels[i].inertia = ((m_Wheels[i].WheelCol.mass * radius) * radius) * 0.5f;
+            m_Wheels[i].inertia = m_Wheels[i].WheelCol.mass * radius * radius * 0.5f;
             
             DetectVisualElements(m_Wheels[i]);
         }
@@ -311,7 +311,7 @@ public class NinjaController : MonoBehaviour
             // Adds rad/s times seconds, converted to degrees, wrapped to 0..360.
             Wheel.Visuals.rotation =
                 Mathf.Repeat(Wheel.Visuals.rotation +
-                Wheel.outAngularVelocity * Time.deltaTime * 57.29578f, 360);
+                Wheel.outAngularVelocity * Time.deltaTime * Mathf.Rad2Deg, 360);
             
             wheel.localRotation = Quaternion.Euler(Wheel.Visuals.rotation, col.steerAngle, 0);
         }

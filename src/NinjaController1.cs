@@ -247,9 +247,9 @@ public class NinjaController1 : MonoBehaviour
             localPosition.y = offset;
             wheelMesh.localPosition = localPosition;
         }
-        // rad/s is converted to degrees with 57.29578 and wrapped to [0,360). Example: 20 rad/s
+        // rad/s is converted to degrees and wrapped to [0,360). Example: 20 rad/s
         // over 0.02 s adds 22.9°.
-        Wheel.Visuals.rotation = Mathf.Repeat(Wheel.Visuals.rotation + Wheel.angularVelocity * Time.deltaTime * 57.29578f, 360f);
+        Wheel.Visuals.rotation = Mathf.Repeat(Wheel.Visuals.rotation + Wheel.angularVelocity * Time.deltaTime * Mathf.Rad2Deg, 360f);
         wheelMesh.localRotation = Quaternion.Euler(Wheel.Visuals.rotation, wheelCol.steerAngle, 0.0f);
     }
 
