@@ -145,7 +145,7 @@ public class CarDamage : MonoBehaviour
 		if(distance < deformNodeRadius)
 		{
 			// calculate a restore vector (in Euler angles)
-			Vector3 restoreVector = this.AnglesToVector(T.localEulerAngles);
+			Vector3 restoreVector = AnglesToVector(T.localEulerAngles);
 			
 			// calculate a max vector (in Euler angles)
 			Vector3 maxAngles = new Vector3(maxNodeRotation, maxNodeRotation, maxNodeRotation);
