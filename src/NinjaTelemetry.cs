@@ -168,7 +168,7 @@ public class NinjaTelemetry : MonoBehaviour
   }
 
   ///////////////////////////////////////////////////////////////////////////
-  /// Torque and angular veocities
+  /// Torque and angular velocities
 
   public virtual string SetupData_PRG4 ()
   {
@@ -637,8 +637,5 @@ public class NinjaTelemetry : MonoBehaviour
 
       GUI.Label (new Rect (15, 15, 200, 100), m_Controller.GetWheelData (wheelIndex).WheelCol.gameObject.name, m_Controller.TextStyle);
     }
-  }
-
-  public virtual void Main() {
   }
 }
