@@ -325,9 +325,10 @@ public class NinjaController1 : MonoBehaviour
         float driveTorque = Wheel.driveInfluence * m_driveTorque;
         float brakeTorque = Wheel.brakeInfluence * m_brakeTorque + Wheel.handbrakeInfluence * m_handbrakeTorque;
         // Brake torque always opposes rotation. At exactly zero spin it opposes the ground
-        // velocity instead. Unity's Mathf.Sign returns 1 for 0, so a wheel at full rest is braked
-        // as if it were rolling forward.
-        float direction = Wheel.angularVelocity == 0.0f ? Mathf.Sign(Vector3.Dot(Wheel.Hit.forwardDir, Wheel.wheelVelocity)) : Mathf.Sign(Wheel.angularVelocity);
+        // velocity instead. A wheel at full rest has no direction, so the brake alone puts no
+        // torque on it (Unity's Mathf.Sign would give 1 for 0).
+        float groundVelocity = Vector3.Dot(Wheel.Hit.forwardDir, Wheel.wheelVelocity);
+        float direction = Wheel.angularVelocity != 0.0f ? Mathf.Sign(Wheel.angularVelocity) : groundVelocity != 0.0f ? Mathf.Sign(groundVelocity) : 0.0f;
         float signedBrakeTorque = brakeTorque * direction;
         Wheel.axleTorque = driveTorque - signedBrakeTorque;
         // Example: 3600 N·m at radius 0.35 gives an axle force of about 10286 N.

@@ -121,6 +121,9 @@ public class JobTests
 		Example example = new Example(true);
 		Assert.Null(example.Get<NinjaController>());
 		Assert.Null(example.Get<GUIDataTool>());
+		// The brake held on the car at rest leaves it where it stood.
+		Scene.Run(example, "50 Vertical=-1");
+		Assert.Equal(Vector3.zero, example.car.transform.position);
 		Scene.Run(example, "50 Vertical=1 Horizontal=0.5");
 		Assert.Equal(17.5f, ((WheelCollider)example.Find("WheelFR").GetComponent(typeof(WheelCollider))).steerAngle, 3);
 		Assert.True(example.Get<Rigidbody>().velocity.z > 2);
